@@ -771,7 +771,7 @@ namespace SailPlayPlugin.App.Extensions
 
                 // The single stored promo code becomes an array with one entry, or an empty array
                 // if the code is null or blank.
-                List<string> promocodes = new() { order.GetPromocodeData() ?? string.Empty }
+                List<string> promocodes = new List<string> { order.GetPromocodeData() ?? string.Empty }
                     .Where(item => !string.IsNullOrWhiteSpace(item))
                     .ToList();
 

@@ -59,8 +59,9 @@ public sealed class SailPlayServer : IDisposable
                 answer = Error(ex.Message);
             }
 
-            Console.WriteLine($"{path} user_phone={form["user_phone"]} order_num={form["order_num"]} points={form["points"]} -> {answer.ToJsonString()}");
-            byte[] body = Encoding.UTF8.GetBytes(answer.ToJsonString());
+            string json = answer.ToJsonString();
+            Console.WriteLine($"{path} user_phone={form["user_phone"]} order_num={form["order_num"]} points={form["points"]} -> {json}");
+            byte[] body = Encoding.UTF8.GetBytes(json);
             context.Response.ContentType = "application/json";
             context.Response.OutputStream.Write(body);
             context.Response.Close();

@@ -385,15 +385,15 @@ namespace SailPlayPlugin.App.Extensions
                 {
                     order = order.GetCurrentVersion();
 
-                    IClient iikoClien = checkinData?.TryGetOrCreateIikoGuestFromThis(operationAction.Item2);
+                    IClient iikoClient = checkinData?.TryGetOrCreateIikoGuestFromThis(operationAction.Item2);
 
-                    if (iikoClien == null)
+                    if (iikoClient == null)
                     {
                         operationAction.Item2.RemoveOrderClient(order);
                     }
                     else
                     {
-                        operationAction.Item2.AddClientToOrder(PluginContext.Credentials, order, iikoClien);
+                        operationAction.Item2.AddClientToOrder(PluginContext.Credentials, order, iikoClient);
                     }
                 });
             }

@@ -333,8 +333,7 @@ namespace SailPlayPlugin.App.Extensions
 
                 if (paymentTypesCount == 1)
                 {
-                    PaymentTypeKind paymentTypesItem = paymentTypes.First();
-                    return paymentTypesItem.ToString();
+                    return paymentTypes.First().ToString();
                 }
                 else if (paymentTypesCount > 1)
                 {

@@ -11,8 +11,9 @@ using SailPlayPlugin.App.Helpers;
 using SailPlayPlugin.App.Models;
 using System.Globalization;
 
-var settings = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, PluginSettings.FileName)).GetObjectFromJson<PluginSettings>();
 var host = new FrontHost();
+using var plugin = host.StartPlugin<SailPlayFrontPlugin>();
+var settings = PluginSettings.Current;
 var pizza = new Product { Name = "Pizza", Price = 500 };
 var salad = new Product { Name = "Salad", Price = 150 };
 host.Products.AddRange(new[]
@@ -40,8 +41,6 @@ var order = new Order
     Items = { new OrderItem { Product = pizza, Amount = 1, Price = 500 }, new OrderItem { Product = salad, Amount = 2, Price = 150 } },
 };
 host.Orders.Add(order);
-
-using var plugin = host.StartPlugin<SailPlayFrontPlugin>();
 
 IOrder current = order;
 if (args.Length > 0)
